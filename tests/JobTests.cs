@@ -26,9 +26,10 @@ public class JobTests : PortalTest
         int version = Plugin.ConfigVersion;
         Plugin.Mode.Value = GlowMode.ThisPortal;
         Assert.Equal(version + 1, Plugin.ConfigVersion);
+        LoadedPlugin.Config.Reload();
+        Assert.Equal(version + 2, Plugin.ConfigVersion);
         File.WriteAllText(path, File.ReadAllText(path).Replace("Glow Brightness = 100", "Glow Brightness = 500"));
         LoadedPlugin.Config.Reload();
-        Assert.True(Plugin.ConfigVersion > version + 1);
         Assert.Equal(200, Plugin.GlowBrightness.Value);
     }
 
@@ -108,6 +109,11 @@ public class JobTests : PortalTest
         Assert.Equal(frameLightBefore, Part(a, "FrameLight").GetComponent<Light>().color);
         AssertHue(blue, StartColor(a, "TargetFound"));
 
+        Plugin.NeutralizeTextures.Value = false;
+        a.UpdatePortal();
+        Assert.Equal("Custom/Gradient Mapped", Slot(a, 1).shader.name);
+        Assert.Equal("swirl", Slot(a, 0).GetTexture("_MainTex").name);
+
         Plugin.RecolorRunes.Value = false;
         a.UpdatePortal();
         Assert.Equal(runeBefore, a.RuneColor);
@@ -126,7 +132,7 @@ public class JobTests : PortalTest
 
         swatches[8].onClick.Invoke();
         AssertHue(Hex("#FF0000"), StartColor(a, "TargetFound"));
-        GameHost.HexField().text = "#0000f";
+        GameHost.HexField().text = "#00f";
         AssertHue(Hex("#FF0000"), StartColor(a, "TargetFound"));
         GameHost.HexField().text = "#0000ff";
         AssertHue(Hex("#0000FF"), StartColor(a, "TargetFound"));
