@@ -37,7 +37,6 @@ public struct ZDOID : IEquatable<ZDOID>
     public override int GetHashCode() => ID.GetHashCode();
     public static bool operator ==(ZDOID a, ZDOID b) => a.Equals(b);
     public static bool operator !=(ZDOID a, ZDOID b) => !a.Equals(b);
-    public override string ToString() => ID.ToString();
 }
 
 // A world object's saved data.

@@ -47,13 +47,13 @@ namespace UnityEngine.UI
 
     public struct ColorBlock
     {
-        public Color normalColor, highlightedColor;
+        public Color highlightedColor;
     }
 
     public class Button : MonoBehaviour
     {
         public Graphic targetGraphic { get; set; }
-        public ColorBlock colors { get; set; } = new ColorBlock { normalColor = Color.white, highlightedColor = Color.white };
+        public ColorBlock colors { get; set; } = new ColorBlock { highlightedColor = Color.white };
         public UnityEvent onClick { get; } = new UnityEvent();
     }
 }
