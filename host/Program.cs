@@ -53,7 +53,7 @@ namespace SmartPortalColors.Host
             {
                 return Command(a, line.Trim()) ?? Usage + "\n";
             }
-            catch (Exception e) when (e is FormatException || e is KeyNotFoundException || e is IndexOutOfRangeException || e is ArgumentException || e is OverflowException)
+            catch (Exception e) when (e is FormatException || e is KeyNotFoundException || e is ArgumentException || e is OverflowException)
             {
                 return $"{e.Message}\n{Usage}\n";
             }
@@ -70,7 +70,8 @@ namespace SmartPortalColors.Host
                     WorldGenerator.instance.MarkBiome(new Vector3(Num(a[1]), 0f, Num(a[2])), Enum.Parse<Heightmap.Biome>(a[3], true));
                     return $"biome at {a[1]} {a[2]}: {a[3]}\n";
                 case "word" when a.Length >= 3:
-                    Localization.instance.AddWord(a[1], line.Substring(line.IndexOf(a[2], a[0].Length + a[1].Length + 1, StringComparison.Ordinal)));
+                    var w = Regex.Match(line, @"^word\s+(\S+)\s+(.+)$");
+                    Localization.instance.AddWord(w.Groups[1].Value, w.Groups[2].Value);
                     return $"word {a[1]} added\n";
                 case "link" when a.Length == 3:
                     Zdo(a[1]).SetConnection(ZDOExtraData.ConnectionType.Portal, Zdo(a[2]).m_uid);
