@@ -162,9 +162,10 @@ namespace SmartPortalColors
             s_target.PreviewHex = hex ?? string.Empty;
             s_target.ForceRefresh();
             Highlight(hex);
-            // A hex-field edit already shows the typed text, so it is not rewritten mid-typing.
+            // A hex-field edit already shows the typed text, so it is not rewritten mid-typing,
+            // and the hex field keeps the focus.
             if (!fromHexField) SetHexField(hex);
-            RefocusVanillaInput();
+            if (!fromHexField) RefocusVanillaInput();
         }
 
         // Clicking a swatch blurs the vanilla field; refocus it so Enter still commits.

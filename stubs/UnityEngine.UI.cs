@@ -86,7 +86,9 @@ namespace TMPro
         public Graphic targetGraphic { get; set; }
         public TMP_FontAsset fontAsset { get; set; }
         public int characterLimit { get; set; }
-        public bool isFocused { get; private set; }
+        // One field has the keyboard at a time, as in the engine.
+        private static TMP_InputField s_focused;
+        public bool isFocused => s_focused == this;
         public UnityEvent<string> onValueChanged { get; } = new UnityEvent<string>();
         public UnityEvent<string> onSubmit { get; } = new UnityEvent<string>();
 
@@ -105,6 +107,6 @@ namespace TMPro
             }
         }
 
-        public void ActivateInputField() => isFocused = true;
+        public void ActivateInputField() => s_focused = this;
     }
 }

@@ -136,6 +136,10 @@ public class JobTests : PortalTest
         AssertHue(Hex("#FF0000"), StartColor(a, "TargetFound"));
         GameHost.HexField().text = "#0000ff";
         AssertHue(Hex("#0000FF"), StartColor(a, "TargetFound"));
+        GameHost.HexField().ActivateInputField();
+        GameHost.HexField().text = "";
+        Assert.True(GameHost.HexField().isFocused);
+        GameHost.HexField().text = "#0000ff";
         GameHost.HexField().onSubmit.Invoke("#0000ff");
         Assert.False(TextInput.instance.IsVisible());
         Assert.Equal("#0000FF", Zdo(a).GetString("TelmeRa.BPC.Color"));
