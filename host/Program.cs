@@ -104,9 +104,10 @@ namespace SmartPortalColors.Host
                     Buttons().Last().onClick.Invoke();
                     return "clicked auto\n";
                 case "hex" when a.Length <= 2:
-                    HexField().ActivateInputField();   // the user clicks into the field, then types
-                    HexField().text = a.Length == 2 ? a[1] : "";
-                    return $"hex field: {HexField().text}{(HexField().isFocused ? "" : " (focus left the hex field)")}\n";
+                    var hex = HexField();
+                    hex.ActivateInputField();   // the user clicks into the field, then types
+                    hex.text = a.Length == 2 ? a[1] : "";
+                    return $"hex field: {hex.text}{(hex.isFocused ? "" : " (focus left the hex field)")}\n";
                 case "hex-enter" when a.Length == 1:
                     HexField().onSubmit.Invoke(HexField().text);
                     return $"dialog {(TextInput.instance.IsVisible() ? "open" : "closed")}\n";

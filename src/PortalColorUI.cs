@@ -164,8 +164,11 @@ namespace SmartPortalColors
             Highlight(hex);
             // A hex-field edit already shows the typed text, so it is not rewritten mid-typing,
             // and the hex field keeps the focus.
-            if (!fromHexField) SetHexField(hex);
-            if (!fromHexField) RefocusVanillaInput();
+            if (!fromHexField)
+            {
+                SetHexField(hex);
+                RefocusVanillaInput();
+            }
         }
 
         // Clicking a swatch blurs the vanilla field; refocus it so Enter still commits.
