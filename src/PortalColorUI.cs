@@ -137,8 +137,8 @@ namespace SmartPortalColors
                         // Only the ZDO owner writes the value directly; the RPC is sent in every
                         // valid case so other clients are told.
                         if (nv.IsOwner())
-                            nv.GetZDO().Set("TelmeRa.BPC.Color", preview);
-                        nv.InvokeRPC("TelmeRa_BPC_SetColor", preview);
+                            nv.GetZDO().Set(PortalAccess.CustomColorKey, preview);
+                        nv.InvokeRPC(PortalAccess.SetColorRpc, preview);
                     }
                 }
                 // Redraws after PreviewHex is cleared, so the label no longer shows the preview.

@@ -212,7 +212,7 @@ namespace SmartPortalColors
                 ? PortalAccess.NView?.GetValue(m_portal) as ZNetView
                 : GetComponent<ZNetView>();
             if (nview == null || !nview.IsValid()) return string.Empty;
-            return nview.GetZDO().GetString("TelmeRa.BPC.Color", string.Empty);
+            return nview.GetZDO().GetString(PortalAccess.CustomColorKey, string.Empty);
         }
 
         /// <summary>
@@ -734,10 +734,10 @@ namespace SmartPortalColors
         {
             var nview = PortalAccess.NView?.GetValue(__instance) as ZNetView;
             if (nview == null || nview.GetZDO() == null) return;
-            nview.Register<string>("TelmeRa_BPC_SetColor", (sender, hex) =>
+            nview.Register<string>(PortalAccess.SetColorRpc, (sender, hex) =>
             {
                 if (!nview.IsValid() || !nview.IsOwner()) return;
-                nview.GetZDO().Set("TelmeRa.BPC.Color", hex ?? string.Empty);
+                nview.GetZDO().Set(PortalAccess.CustomColorKey, hex ?? string.Empty);
             });
         }
     }
