@@ -281,7 +281,7 @@ namespace SmartPortalColors
             StretchFill(autoLabel.rectTransform);
 
             // Hex field.
-            float hexX = Pad + autoW + 6f;
+            float hexX = Pad + autoW + Gap;
             // The hex field starts at x = 12 + 114 + 6 = 132 and is 338 - 12 - 132 = 194 wide.
             s_hex = MakeHexField(s_root.transform, font, hexX, y, width - Pad - hexX, Swatch);
         }
