@@ -276,8 +276,8 @@ namespace SmartPortalColors
 
             // The TargetFound effect is read via reflection; when it is missing, only the
             // extra-effects search can contribute components.
-            var fxGo = PortalAccess.TargetFoundFx?.GetValue(m_portal) as Component;
-            var fxRoot = fxGo != null ? fxGo.gameObject : null;
+            var fx = PortalAccess.TargetFoundFx?.GetValue(m_portal) as Component;
+            var fxRoot = fx != null ? fx.gameObject : null;
 
             // particles / lights / renderers under the TargetFound root (the swirl on the
             // standing disc); the "extra effects" toggle widens this to the whole portal
@@ -696,12 +696,12 @@ namespace SmartPortalColors
             // otherwise a fully opaque two-key alpha is used.
             Gradient src = g.mode == ParticleSystemGradientMode.Gradient ? g.gradient
                          : g.mode == ParticleSystemGradientMode.TwoGradients ? g.gradientMax : null;
-            var whiteZero = new Gradient();
+            var white = new Gradient();
             var keys = new[] { new GradientColorKey(Color.white, 0f), new GradientColorKey(Color.white, 1f) };
             var alphas = src != null ? src.alphaKeys
                 : new[] { new GradientAlphaKey(1f, 0f), new GradientAlphaKey(1f, 1f) };
-            whiteZero.SetKeys(keys, alphas);
-            return whiteZero;
+            white.SetKeys(keys, alphas);
+            return white;
         }
     }
 
