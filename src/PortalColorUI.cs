@@ -197,10 +197,7 @@ namespace SmartPortalColors
             bool auto = string.IsNullOrEmpty(hex) || !ColorUtility.TryParseHtmlString(hex, out current);
             if (s_autoOutline != null) s_autoOutline.enabled = auto;
             for (int i = 0; i < s_swatches.Count; i++)
-            {
-                bool on = !auto && Same(s_swatches[i].color, current);
-                s_outlines[i].enabled = on;
-            }
+                s_outlines[i].enabled = !auto && Same(s_swatches[i].color, current);
         }
 
         /// <summary>
